@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace WallpaperMusic;
 

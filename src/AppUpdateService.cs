@@ -203,6 +203,54 @@ internal sealed class AppUpdateService : IDisposable
         return destination;
     }
 
+    public async Task DownloadAndInstallAsync()
+    {
+        if (Available is not { } release || Busy || _stop.IsCancellationRequested) return;
+        Busy = Downloading = true;
+        Progress = 0;
+        Status = "Version " + release.Version + " wird heruntergeladen …";
+        Changed?.Invoke();
+        var download = _download = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+        // A fresh folder for every attempt, so no leftover .part file blocks the download;
+        // PruneCache removes it a day later.
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "WallpaperMusic", "Updates", Guid.NewGuid().ToString("N"));
+        try
+        {
+            var exe = await DownloadPackageAsync(_http, release, _signedManifest ?? "", folder, value =>
+            {
+                Progress = value;
+                Changed?.Invoke();
+            }, download.Token);
+            Status = "Update wird installiert …";
+            // The new exe installs itself with --install and asks this instance to quit first.
+            InstallationService.Start(exe, "--install");
+        }
+        catch (OperationCanceledException)
+        {
+            Status = "Download abgebrochen.";
+        }
+        catch (HttpRequestException)
+        {
+            Status = "Update konnte nicht heruntergeladen werden. Später erneut versuchen.";
+        }
+        catch (InvalidDataException)
+        {
+            Status = "Das heruntergeladene Update ist beschädigt und wurde nicht installiert.";
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            Status = "Update konnte nicht gestartet werden: " + exception.Message;
+        }
+        finally
+        {
+            _download = null;
+            download.Dispose();
+            Busy = Downloading = false;
+            if (!_stop.IsCancellationRequested) Changed?.Invoke();
+        }
+    }
+
     public void CancelDownload() => _download?.Cancel();
 
     private static void PruneCache()

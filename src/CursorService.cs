@@ -104,3 +104,13 @@ public sealed class CursorService : IDisposable
         try { _backend.Dispose(); } catch { }
     }
 }
+
+/// <summary>
+/// What CursorService drives: the Windows system cursors in the app, a recording fake in the
+/// self-test. Dispose must leave the Windows pointer restored.
+/// </summary>
+internal interface ICursorBackend : IDisposable
+{
+    void Set(CursorSettings settings, bool hidden);
+    void Restore();
+}

@@ -386,6 +386,10 @@ public partial class MainWindow : Window
         lyricsSection.Children.Add(_lyricsStatus);
         Toggle(lyricsSection, "Songtext auf dem Desktop anzeigen", _settings.ShowLyrics, value => _settings.ShowLyrics = value);
         Toggle(lyricsSection, "Im Client der aktuellen Zeile folgen", _followLyrics, value => _followLyrics = value);
+        var lyricsActions = new WrapPanel { Margin = new(0, 12, 0, 0) };
+        lyricsSection.Children.Add(lyricsActions);
+        ActionButton(lyricsActions, "Passenden Songtext suchen …", OpenLyricsSearch);
+        ActionButton(lyricsActions, "Songtext importieren …", ImportLyrics);
 
         var reader = Section(page, "Mit deiner Musik mitlesen");
         // Section puts the stack inside a Border, so the Border is what gets hidden while no
@@ -519,10 +523,10 @@ public partial class MainWindow : Window
         var source = new ComboBox();
         source.Items.Add(new ComboBoxItem { Content = "Automatisch · laufende Musik-App", Tag = "auto" });
         foreach (var preset in AudioSourcePolicy.Sources)
-            source.Items.Add(new ComboBoxItem { Content = preset.Label, Tag = preset.Key });
+            source.Items.Add(new ComboBoxItem { Content = preset.Label, Tag = preset.ProcessName });
         // Index 0 is the "auto" entry, so preset indices are shifted by one. An unknown key gives
         // −1 + 1 = 0, which is auto.
-        source.SelectedIndex = _settings.AudioSource == "auto" ? 0 : Math.Max(0, Array.FindIndex(AudioSourcePolicy.Sources, item => item.Key == _settings.AudioSource) + 1);
+        source.SelectedIndex = _settings.AudioSource == "auto" ? 0 : Math.Max(0, Array.FindIndex(AudioSourcePolicy.Sources, item => item.ProcessName == _settings.AudioSource) + 1);
         source.SelectionChanged += (_, _) => { _settings.AudioSource = ((ComboBoxItem)source.SelectedItem).Tag.ToString()!; Apply(); };
         audio.Children.Add(source);
         Description(audio, "Für Browsermusik einen Browser ohne Anruf-Tabs verwenden: Musik und Webanrufe im selben Browserprozess lassen sich nicht sicher trennen. Falls die Quelle nicht verfügbar ist, bleibt der Visualizer still.");
