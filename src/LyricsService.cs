@@ -30,7 +30,7 @@ public sealed class LyricsService : IDisposable
     /// <summary>
     /// Below this score a search hit is more likely another song or version than this one.
     /// </summary>
-    internal const double AutomaticMatch = .7;
+    internal const double AutomaticMatch = .75;
     static readonly Regex Stamp = new(@"^\[(\d+):(\d{1,2}(?:[.:]\d{1,3})?)\]");
     static readonly Regex WordStamp = new(@"<(\d+):(\d{1,2}(?:[.:]\d{1,3})?)>([^<]*)");
     static readonly Regex TitleNoise = new(@"\s*[\(\[][^\)\]]*\b(official|video|audio|lyrics?|visuali[sz]er|hd|hq|4k|mv)\b[^\)\]]*[\)\]]|\s+[-|–]\s*(official\s+)?(music\s+)?(video|audio|lyric\s+video|lyrics)\s*$", RegexOptions.IgnoreCase);
@@ -111,7 +111,8 @@ public sealed class LyricsService : IDisposable
     static string Tidy(string text) => Regex.Replace(text, @"\s+", " ").Trim().TrimEnd('-', '|', '–').Trim();
 
     /// <summary>
-    /// 0 to 1: half from the title, three tenths from the artist and a fifth from the duration. A
+    /// 0 to 1: four tenths from the title and three tenths each from the artist and the duration,
+    /// so a recording of another length misses AutomaticMatch even with the same title. A
     /// version marker such as "Live" on one side only gives 0, as its lyrics or timing differ.
     /// </summary>
     public static double MatchScore(LyricCandidate candidate, string title, string artist, double duration)
@@ -125,7 +126,7 @@ public sealed class LyricsService : IDisposable
             : Similarity(candidateArtist, wantedArtist);
         // Up to 2 s apart counts as the same recording; 12 s or more as a different one.
         var durationScore = duration <= 0 || candidate.Duration <= 0 ? .5 : Math.Clamp(1 - (Math.Abs(candidate.Duration - duration) - 2) / 10, 0, 1);
-        return .5 * Similarity(candidateTitle, wantedTitle) + .3 * artistScore + .2 * durationScore;
+        return .4 * Similarity(candidateTitle, wantedTitle) + .3 * artistScore + .3 * durationScore;
     }
 
     static bool Contains(string text, string word) => Regex.IsMatch(text, $@"\b{word}\b");

@@ -28,8 +28,8 @@ internal static class UpdateProtocol
     public static UpdateRelease Verify(string envelope, string? verificationKey)
     {
         using var document = JsonDocument.Parse(envelope);
-        var manifest = document.RootElement.GetProperty("manifest").GetString() ?? throw new InvalidDataException("Update-Informationen fehlen.");
-        var signature = Convert.FromBase64String(document.RootElement.GetProperty("signature").GetString() ?? "");
+        var manifest = Text(document.RootElement, "manifest");
+        var signature = Convert.FromBase64String(Text(document.RootElement, "signature"));
         using var key = ECDsa.Create();
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(verificationKey ?? PublicKey), out _);
         if (!key.VerifyData(Encoding.UTF8.GetBytes(manifest), signature, HashAlgorithmName.SHA256))
@@ -38,6 +38,10 @@ internal static class UpdateProtocol
         Validate(release);
         return release;
     }
+
+    static string Text(JsonElement envelope, string name)
+        => envelope.ValueKind == JsonValueKind.Object && envelope.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString()! : throw new InvalidDataException("Die Update-Informationen sind unvollständig.");
 
     public static void Validate(UpdateRelease release)
     {
