@@ -54,7 +54,7 @@ public sealed class AudioCaptureService : IDisposable
             // Captured by value so callbacks of this capture can be told apart from later ones
             // once ReleaseCapture increments the counter.
             var generation = _generation;
-            Status = "Musik-App · " + (AudioSourcePolicy.Sources.FirstOrDefault(item => item.ProcessName == target.Name).Label ?? target.Name);
+            Status = "Musik-App · " + (AudioSourcePolicy.Sources.FirstOrDefault(item => item.ProcessName.Equals(target.Name, StringComparison.OrdinalIgnoreCase)).Label ?? target.Name);
             _capture = new ProcessAudioCapture(target.Id, samples => OnSamples(samples, generation), ex =>
             {
                 // Errors from an already replaced capture must not overwrite the status of the

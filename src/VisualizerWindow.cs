@@ -171,6 +171,9 @@ public sealed class VisualizerWindow : Window
         ApplyQuality(_surface);
         _fps = 0;
         Pace();
+        var layout = DesktopLayout.Capture(settings.Monitor);
+        var moved = layout.Signature != Layout.Signature;
+        Layout = layout;
         var wasEnabled = _enabled;
         _enabled = settings.Enabled;
         if (!settings.Enabled)
@@ -179,7 +182,7 @@ public sealed class VisualizerWindow : Window
             return;
         }
         // Switched on again, or moved to other displays: placed anew.
-        if (!wasEnabled || _attached && DesktopLayout.Capture(settings.Monitor).Signature != Layout.Signature) ActivateWallpaper();
+        if (!wasEnabled || _attached && moved) ActivateWallpaper();
     }
 
     /// <summary>
