@@ -23,7 +23,8 @@ public class LyricsTests
 
         Assert.Equal("Ich sehe dich", lines[0].Text);
         Assert.Equal([10, 11, 12.5], lines[0].Words.Select(word => word.Seconds));
-        Assert.Equal("sehe", KineticTimeline.Sample(lines, 11.2)?.Words[KineticTimeline.Sample(lines, 11.2)!.Word]);
+        var frame = KineticTimeline.Sample(lines, 11.2)!;
+        Assert.Equal("sehe", frame.Words[frame.Word]);
         // The repeated line keeps its word timing relative to its own start.
         Assert.Equal([90, 91], lines[2].Words.Select(word => word.Seconds));
         Assert.Equal(1, KineticTimeline.Sample(lines, 91.5)?.Word);
@@ -92,7 +93,8 @@ public class LyricsTests
         File.WriteAllText(Path.Combine(folder, "song.txt"), "[00:01.00]bleibt Text");
 
         Assert.Equal(["Eins", "Zwei"], LyricsService.ReadFile(Path.Combine(folder, "song.lrc")).Lines.Select(line => line.Text));
-        Assert.Equal(([], "Eins\nZwei"), (LyricsService.ReadFile(Path.Combine(folder, "plain.lrc")).Lines, LyricsService.ReadFile(Path.Combine(folder, "plain.lrc")).Plain));
+        var plain = LyricsService.ReadFile(Path.Combine(folder, "plain.lrc"));
+        Assert.Equal((0, "Eins\nZwei"), (plain.Lines.Count, plain.Plain));
         Assert.Equal("[00:01.00]bleibt Text", LyricsService.ReadFile(Path.Combine(folder, "song.txt")).Plain);
         File.WriteAllText(Path.Combine(folder, "song.srt"), "1");
         Assert.Throws<InvalidOperationException>(() => LyricsService.ReadFile(Path.Combine(folder, "song.srt")));
