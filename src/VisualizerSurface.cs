@@ -27,6 +27,8 @@ public sealed class VisualizerSurface : FrameworkElement
     private NowPlaying _diagnosticMedia;
     public NowPlaying DiagnosticMedia { get => _diagnosticMedia; set { _diagnosticMedia = value; InvalidateVisual(); } }
     public bool Thumbnail { get; set; }
+    // The desktop wallpaper is paced by VisualizerWindow through EffectiveFps, so its rate is used as handed.
+    public bool Desktop { get; set; }
     public string ImageError { get; private set; } = "";
 
     public VisualizerSurface()
@@ -69,9 +71,9 @@ public sealed class VisualizerSurface : FrameworkElement
     public void SetSettings(VisualizerSettings settings)
     {
         _settings = settings;
-        // Thumbnails run at no more than 20 fps, and the full surface is held between 15 and 60
-        // fps; at 60 the interval is about 16.7 ms.
-        TimeSpan interval = TimeSpan.FromSeconds(1.0 / (Thumbnail ? Math.Min(20, settings.FramesPerSecond) : Math.Clamp(settings.FramesPerSecond, 15, 60)));
+        // Thumbnails run at no more than 20 fps, the desktop surface at the rate it is handed (5 fps
+        // when idle, up to 120), and the dashboard preview is held between 15 and 60 fps.
+        TimeSpan interval = TimeSpan.FromSeconds(1.0 / (Thumbnail ? Math.Min(20, settings.FramesPerSecond) : Desktop ? settings.FramesPerSecond : Math.Clamp(settings.FramesPerSecond, 15, 60)));
         // The interval is only assigned when it changes, so repeated settings updates leave the
         // running timer as it is.
         if (_timer.Interval != interval) _timer.Interval = interval;

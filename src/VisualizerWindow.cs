@@ -68,11 +68,12 @@ public sealed class VisualizerWindow : Window
 
     VisualizerSurface CreateSurface()
     {
-        var surface = new VisualizerSurface { Audio = _audio, Media = _media! };
+        var surface = new VisualizerSurface { Desktop = true, Audio = _audio, Media = _media! };
         Content = surface;
         _fps = 0;
         ApplyQuality(surface);
-        surface.SetSettings(Paced(_settings.FramesPerSecond));
+        // Held in EffectiveFps' range until the next Pace, since the surface takes its rate as handed.
+        surface.SetSettings(Paced(Math.Clamp(_settings.FramesPerSecond, 15, 120)));
         return surface;
     }
 
