@@ -27,7 +27,8 @@ public sealed class VisualizerSurface : FrameworkElement
     private NowPlaying _diagnosticMedia;
     public NowPlaying DiagnosticMedia { get => _diagnosticMedia; set { _diagnosticMedia = value; InvalidateVisual(); } }
     public bool Thumbnail { get; set; }
-    // The desktop wallpaper is paced by VisualizerWindow through EffectiveFps, so its rate is used as handed.
+    // The desktop wallpaper is paced by VisualizerWindow through EffectiveFps, so its rate is
+    // used as handed.
     public bool Desktop { get; set; }
     public string ImageError { get; private set; } = "";
 

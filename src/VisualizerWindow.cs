@@ -72,8 +72,9 @@ public sealed class VisualizerWindow : Window
         Content = surface;
         _fps = 0;
         ApplyQuality(surface);
-        // Held in EffectiveFps' range until the next Pace, since the surface takes its rate as handed.
-        surface.SetSettings(Paced(Math.Clamp(_settings.FramesPerSecond, 15, 120)));
+        // The surface takes its rate as handed, so its first one comes from Pace too.
+        _surface = surface;
+        Pace();
         return surface;
     }
 
