@@ -45,9 +45,10 @@ public static class BackgroundImageStore
  /// <summary>
  /// The image is decoded first, so a file with a valid extension but unreadable content is
  /// rejected. Naming by the first 16 hex digits of the content hash means an image imported twice
- /// is copied only once.
+ /// is copied only once. The decoder reads from a stream closed on return, so the source file isn't
+ /// left locked.
  /// </summary>
- public static string Import(string source) { source=Path.GetFullPath(source);var extension=Path.GetExtension(source).ToLowerInvariant(); if(extension is not(".png"or".jpg"or".jpeg"or".bmp"))throw new InvalidOperationException("Bitte eine PNG-, JPG- oder BMP-Datei wählen.");var frame=System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(source),System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation,System.Windows.Media.Imaging.BitmapCacheOption.None);if(frame.PixelWidth<=0||frame.PixelHeight<=0)throw new InvalidOperationException("Bild kann nicht gelesen werden.");using var input=File.OpenRead(source);var hash=Convert.ToHexString(SHA256.HashData(input)).ToLowerInvariant()[..16];var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"WallpaperMusic","Backgrounds");Directory.CreateDirectory(folder);var target=Path.Combine(folder,"Background-"+hash+extension);if(!File.Exists(target))File.Copy(source,target);return target; }
+ public static string Import(string source) { source=Path.GetFullPath(source);var extension=Path.GetExtension(source).ToLowerInvariant(); if(extension is not(".png"or".jpg"or".jpeg"or".bmp"))throw new InvalidOperationException("Bitte eine PNG-, JPG- oder BMP-Datei wählen.");using var image=File.OpenRead(source);var frame=System.Windows.Media.Imaging.BitmapFrame.Create(image,System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation,System.Windows.Media.Imaging.BitmapCacheOption.None);if(frame.PixelWidth<=0||frame.PixelHeight<=0)throw new InvalidOperationException("Bild kann nicht gelesen werden.");using var input=File.OpenRead(source);var hash=Convert.ToHexString(SHA256.HashData(input)).ToLowerInvariant()[..16];var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"WallpaperMusic","Backgrounds");Directory.CreateDirectory(folder);var target=Path.Combine(folder,"Background-"+hash+extension);if(!File.Exists(target))File.Copy(source,target);return target; }
 }
 internal static class AudioIsolationDiagnostics
 {

@@ -17,7 +17,7 @@ public sealed record LyricCandidate(long Id, string Title, string Artist, string
 {
     public override string ToString() => string.Join(" · ", new[]
     {
-        Title, Artist, Album, TimeSpan.FromSeconds(Math.Max(0, Duration)).ToString(@"m\:ss"),
+        Title, Artist, Album, TimeSpan.FromSeconds(Math.Max(0, Duration)).ToString(Duration >= 3600 ? @"h\:mm\:ss" : @"m\:ss"),
         Result.Lines.Count > 0 ? "synchronisiert" : string.IsNullOrWhiteSpace(Result.Plain) ? "ohne Text" : "ohne Zeitmarken"
     }.Where(part => !string.IsNullOrWhiteSpace(part)));
 }

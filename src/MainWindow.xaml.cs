@@ -1106,9 +1106,9 @@ public partial class MainWindow : Window
         // A duration of zero or less gives zero progress instead of a division by zero.
         TrackProgress.Value = track.Duration > 0 ? track.CurrentPosition / track.Duration : 0;
         // Negative positions are clamped to 0:00 because TimeSpan formatting would show them
-        // wrongly.
-        TrackTime.Text = TimeSpan.FromSeconds(Math.Max(0, track.CurrentPosition)).ToString(@"m\:ss");
-        TrackDuration.Text = TimeSpan.FromSeconds(Math.Max(0, track.Duration)).ToString(@"m\:ss");
+        // wrongly; from one hour on the hours are shown, as m counts only the minutes within one.
+        TrackTime.Text = TimeSpan.FromSeconds(Math.Max(0, track.CurrentPosition)).ToString(track.CurrentPosition >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
+        TrackDuration.Text = TimeSpan.FromSeconds(Math.Max(0, track.Duration)).ToString(track.Duration >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
         if (_selectedPage == "lyrics")
             UpdateLyrics();
     }

@@ -94,24 +94,26 @@ public sealed class VisualizerSurface : FrameworkElement
     }
     /// <summary>
     /// Decodes an image so its longer side is at most width pixels, and skips all work when the
-    /// path is unchanged. An empty path clears the image, and an unreadable file leaves it null and
-    /// sets ImageError.
+    /// path is unchanged and was read. An empty path clears the image, and an unreadable file
+    /// leaves it null and sets ImageError.
     /// </summary>
     private void LoadImage(string path, ref string oldPath, ref BitmapImage target, int width)
     {
-        // This comparison is the cache check, which is why oldPath is passed by ref and updated
-        // even when loading fails.
-        if (path == oldPath) return;
+        // This comparison is the cache check, which is why oldPath is passed by ref. A path that
+        // failed is read again, so ImageError, cleared by each SetSettings, is set again.
+        if (path == oldPath && (target is not null || string.IsNullOrEmpty(path))) return;
         oldPath = path; target = null;
         if (string.IsNullOrEmpty(path)) return;
         try
         {
             // The first decoder is created only to read the pixel size, so that the longer side
-            // can be limited without upscaling smaller images.
-            var decoder = BitmapFrame.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.None);
+            // can be limited without upscaling smaller images. It reads from a stream closed at the
+            // end of this block, and OnLoad decodes the bitmap at once, so the file isn't locked.
+            using var stream = System.IO.File.OpenRead(new Uri(path, UriKind.Absolute).LocalPath);
+            var decoder = BitmapFrame.Create(stream, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.None);
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnDemand;
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
             if (decoder.PixelWidth >= decoder.PixelHeight) bitmap.DecodePixelWidth = Math.Min(width, decoder.PixelWidth);
             else bitmap.DecodePixelHeight = Math.Min(width, decoder.PixelHeight);
             bitmap.UriSource = new Uri(path, UriKind.Absolute);
