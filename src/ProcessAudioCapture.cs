@@ -12,10 +12,10 @@ namespace WallpaperMusic;
 public sealed partial class ProcessAudioCapture : IDisposable
 {
     /// <summary>
-    /// Receives the asynchronous activation result; IAgile lets the system call it from any thread.
+    /// Receives the asynchronous activation result; IAgileObject lets the system call it from any thread.
     /// </summary>
     [ClassInterface(ClassInterfaceType.None), ComVisible(true)]
-    public sealed class Completion : IActivateAudioInterfaceCompletionHandler, IAgile
+    public sealed class Completion : IActivateAudioInterfaceCompletionHandler, IAgileObject
     {
         public readonly TaskCompletionSource<IAudioClient> Result = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public PropVariant Variant;
@@ -92,11 +92,11 @@ public sealed partial class ProcessAudioCapture : IDisposable
                             var buffer = new float[frames];
                             if ((flags & AudioClientBufferFlags.Silent) == 0)
                             {
-                                var ints = new short[frames * 2];
-                                Marshal.Copy(data, ints, 0, ints.Length);
+                                var pcm = new short[frames * 2];
+                                Marshal.Copy(data, pcm, 0, pcm.Length);
                                 // Mixes stereo to mono: the sum of two shorts divided by 65536
                                 // stays within [-1, 1).
-                                for (int index = 0; index < frames; index++) buffer[index] = (ints[index * 2] + ints[index * 2 + 1]) / 65536f;
+                                for (int index = 0; index < frames; index++) buffer[index] = (pcm[index * 2] + pcm[index * 2 + 1]) / 65536f;
                             }
                             // Silent packets still produce a buffer of zeros of the same length,
                             // so timing is kept.
