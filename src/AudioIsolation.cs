@@ -89,12 +89,12 @@ internal static class AudioIsolationDiagnostics
   if(AudioSourcePolicy.Select(snapshot,"auto","Spotify.exe",true)?.Id!=10||AudioSourcePolicy.Select(snapshot,"auto","Spotify.exe",false)is not null)throw new InvalidOperationException("Musik-App oder pausierte Wiedergabe falsch gewählt.");
   foreach(var source in new[]{"Discord","DiscordCanary","ms-teams","Zoom","Skype","WhatsApp","slack","Telegram","unknown"}) if(AudioSourcePolicy.Select(snapshot,"auto",source,true)is not null||AudioSourcePolicy.Select(snapshot,source,source,true)is not null)throw new InvalidOperationException("Kommunikations-App wird als Musikquelle akzeptiert: "+source);
   if(AudioSourcePolicy.Select(snapshot,"spotify","Discord",true)?.Id!=10||AudioSourcePolicy.Select(snapshot,"auto","Chrome",true)?.Id!=40)throw new InvalidOperationException("Explizite Musikquelle oder Browserquelle fehlerhaft.");
-  var source1=Path.Combine(folder,"installer-source.bin");var target=Path.Combine(folder,"installer-target.bin");File.WriteAllText(source1,"new");File.WriteAllText(target,"old");File.SetAttributes(target,FileAttributes.ReadOnly);
-  InstallationService.ReplaceInstalledFile(source1,target);
+  var installerSource=Path.Combine(folder,"installer-source.bin");var target=Path.Combine(folder,"installer-target.bin");File.WriteAllText(installerSource,"new");File.WriteAllText(target,"old");File.SetAttributes(target,FileAttributes.ReadOnly);
+  InstallationService.ReplaceInstalledFile(installerSource,target);
   if(File.ReadAllText(target)!="new")throw new InvalidOperationException("Installationsdatei wurde nicht sicher ersetzt.");
   // While the target is held open, replacement must throw an IOException and leave the old content
   // intact.
-  using(new FileStream(target,FileMode.Open,FileAccess.Read,FileShare.Read)){var blocked=false;try{InstallationService.ReplaceInstalledFile(source1,target);}catch(IOException){blocked=true;}if(!blocked||File.ReadAllText(target)!="new")throw new InvalidOperationException("Gesperrte Installationsdatei wird beschädigt.");}
+  using(new FileStream(target,FileMode.Open,FileAccess.Read,FileShare.Read)){var blocked=false;try{InstallationService.ReplaceInstalledFile(installerSource,target);}catch(IOException){blocked=true;}if(!blocked||File.ReadAllText(target)!="new")throw new InvalidOperationException("Gesperrte Installationsdatei wird beschädigt.");}
  }
  /// <summary>
  /// A single-bin DFT at the given frequency, assuming 48 kHz. The amplitude is scaled so that a

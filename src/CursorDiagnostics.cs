@@ -114,8 +114,8 @@ static class CursorDiagnostics
         var backend = new RecordingBackend();
         using (var service = new CursorService(backend))
         {
-            var settings2 = new CursorSettings { Enabled = true, AutoHide = true, HideAfterSeconds = 3 };
-            service.Apply(settings2);
+            var autoHideSettings = new CursorSettings { Enabled = true, AutoHide = true, HideAfterSeconds = 3 };
+            service.Apply(autoHideSettings);
             // A large negative x checks that coordinates left of the primary screen are still
             // handled as movement input.
             service.Step(-1920, 8, 1);
@@ -131,8 +131,8 @@ static class CursorDiagnostics
             if (backend.Sets != sets || !service.IsHidden) throw new InvalidOperationException("Stehender Zeiger wird unnötig neu gesetzt.");
             service.Step(-1919, 8, 9.01);
             if (service.IsHidden || backend.Hidden) throw new InvalidOperationException("Bewegung blendet den Zeiger nicht wieder ein.");
-            settings2.AutoHide = false; settings2.Enabled = false;
-            service.Apply(settings2);
+            autoHideSettings.AutoHide = false; autoHideSettings.Enabled = false;
+            service.Apply(autoHideSettings);
             if (backend.Restores == 0 || service.IsHidden) throw new InvalidOperationException("Ausschalten stellt Windows-Zeiger nicht wieder her.");
         }
 

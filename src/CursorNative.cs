@@ -176,8 +176,7 @@ static class CursorNative
         {
             // Monochrome cursors have no color bitmap and are counted as not transparent.
             if (info.Color == nint.Zero) return false;
-            var bitmap = new GdiBitmap();
-            if (GetObject(info.Color, Marshal.SizeOf<GdiBitmap>(), out bitmap) == 0)
+            if (GetObject(info.Color, Marshal.SizeOf<GdiBitmap>(), out var bitmap) == 0)
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             var header = new BitmapInfo { Header = new BitmapInfoHeader
                 { Size = 40, Width = bitmap.Width, Height = -bitmap.Height, Planes = 1, BitCount = 32 } };

@@ -864,16 +864,16 @@ public partial class MainWindow : Window
         profile.Children.Add(_performanceProfile);
         var profiles = new WrapPanel { Margin = new(0, 12, 0, 0) };
         profile.Children.Add(profiles);
-        foreach (var entry in new[] { ("eco", "Sparsam"), ("balanced", "Ausgewogen"), ("quality", "Hohe Qualität") })
-            ActionButton(profiles, entry.Item2, () =>
+        foreach (var entry in new (string key, string label)[] { ("eco", "Sparsam"), ("balanced", "Ausgewogen"), ("quality", "Hohe Qualität") })
+            ActionButton(profiles, entry.label, () =>
             {
                 // A preset changes many values at once, so the pages are rebuilt to show them and
                 // the performance page is selected again.
-                PerformanceSettings.ApplyPreset(_settings, entry.Item1);
+                PerformanceSettings.ApplyPreset(_settings, entry.key);
                 BuildPages();
                 SelectPage("performance");
                 Apply();
-            }, entry.Item1 == performance.Profile);
+            }, entry.key == performance.Profile);
 
         var rendering = Section(page, "CPU oder GPU", "GPU nutzt Hardwarebeschleunigung. CPU rendert die Desktop-Szene per Software und kann den Prozessor stärker belasten. RAM ist Arbeitsspeicher und kein eigener Rechenmodus.");
         var renderer = new ComboBox();
@@ -904,8 +904,8 @@ public partial class MainWindow : Window
 
         var quality = Section(page, "Bildqualität & Bildrate");
         var qualityCombo = new ComboBox();
-        foreach (var item in new[] { ("low", "Niedrig · weniger Leuchteffekte und Details"), ("balanced", "Ausgewogen"), ("high", "Hoch · volle Effektdetails") })
-            qualityCombo.Items.Add(new ComboBoxItem { Content = item.Item2, Tag = item.Item1 });
+        foreach (var item in new (string key, string label)[] { ("low", "Niedrig · weniger Leuchteffekte und Details"), ("balanced", "Ausgewogen"), ("high", "Hoch · volle Effektdetails") })
+            qualityCombo.Items.Add(new ComboBoxItem { Content = item.label, Tag = item.key });
         qualityCombo.SelectedIndex = performance.Quality == "low" ? 0 : performance.Quality == "high" ? 2 : 1;
         qualityCombo.SelectionChanged += (_, _) => ChangePerformance(() => performance.Quality = ((ComboBoxItem)qualityCombo.SelectedItem).Tag.ToString()!);
         quality.Children.Add(qualityCombo);

@@ -287,11 +287,11 @@ public sealed class VisualizerSurface : FrameworkElement
     private void DrawEdge(DrawingContext dc,double w,double h)
     {
         var a = _settings.SceneMode=="kinetic" ? _accent : _blue; var b = _settings.SceneMode=="kinetic" ? _accent : _pink;
-        double color=_settings.Glow*(.12+_level*.7),t=Math.Max(2,h*.022);
-        dc.DrawRectangle(new LinearGradientBrush(Brush(a,color).Color,Colors.Transparent,90),null,new Rect(0,0,w,t));
-        dc.DrawRectangle(new LinearGradientBrush(Colors.Transparent,Brush(b,color).Color,90),null,new Rect(0,h-t,w,t));
-        dc.DrawRectangle(new LinearGradientBrush(Brush(a,color).Color,Colors.Transparent,0),null,new Rect(0,0,t,h));
-        dc.DrawRectangle(new LinearGradientBrush(Colors.Transparent,Brush(b,color).Color,0),null,new Rect(w-t,0,t,h));
+        double alpha=_settings.Glow*(.12+_level*.7),t=Math.Max(2,h*.022);
+        dc.DrawRectangle(new LinearGradientBrush(Brush(a,alpha).Color,Colors.Transparent,90),null,new Rect(0,0,w,t));
+        dc.DrawRectangle(new LinearGradientBrush(Colors.Transparent,Brush(b,alpha).Color,90),null,new Rect(0,h-t,w,t));
+        dc.DrawRectangle(new LinearGradientBrush(Brush(a,alpha).Color,Colors.Transparent,0),null,new Rect(0,0,t,h));
+        dc.DrawRectangle(new LinearGradientBrush(Colors.Transparent,Brush(b,alpha).Color,0),null,new Rect(w-t,0,t,h));
         var r=new Pen(new LinearGradientBrush(a,b,0),Math.Max(1,h*.0015));dc.DrawRectangle(null,r,new Rect(1,1,Math.Max(1,w-2),Math.Max(1,h-2)));
     }
     private void Text(DrawingContext dc,string text,Point position,double size,Color color)

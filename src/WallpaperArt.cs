@@ -69,11 +69,11 @@ internal static class WallpaperArt
                 var light = Math.Max(.025, (-.55 * px) - (.65 * py) + (.42 * z));
                 light = Math.Pow(light, 1.6);
                 // Solid cover starts at |py| = .85 and reaches 1 by .95, forming the polar caps.
-                var solarPoles = Math.Clamp((Math.Abs(py) - .85) * 10, 0, 1);
+                var polarCaps = Math.Clamp((Math.Abs(py) - .85) * 10, 0, 1);
                 var red = land ? 65.0 : 18.0;
                 var green = land ? 82.0 : 45.0;
                 var blue = land ? 81.0 : 75.0;
-                var cloudAmount = Math.Max(clouds * .82, solarPoles);
+                var cloudAmount = Math.Max(clouds * .82, polarCaps);
                 red = ((red * (1 - cloudAmount)) + (205 * cloudAmount)) * light;
                 green = ((green * (1 - cloudAmount)) + (218 * cloudAmount)) * light;
                 blue = ((blue * (1 - cloudAmount)) + (231 * cloudAmount)) * light;
@@ -121,7 +121,7 @@ internal static class WallpaperArt
         {
             var h = ix * 374761393 + iy * 668265263;
             h = (h ^ (int)((uint)h >> 13)) * 1274126177;
-            return (uint)(h ^ (int)((uint)h >> 16)) / 4294967295.0;
+            return (uint)(h ^ (int)((uint)h >> 16)) / (double)uint.MaxValue;
         }
         var ix = (int)Math.Floor(x);
         var iy = (int)Math.Floor(y);
